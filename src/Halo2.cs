@@ -486,7 +486,7 @@ namespace Halo2Map
 				this.idCount = 1;
 				this.refCount = 1;
 
-				BinaryReader brt = new BinaryReader(new FileStream(this.FileName, FileMode.Open, FileAccess.Read, FileShare.Read));
+				BinaryReader brt = new BinaryReader(new FileStream(this.FileName, FileMode.Open, FileAccess.Read, FileShare.Read), System.Text.Encoding.GetEncoding(28591));
 
 				// MetaOffset must be at least 4 because the reflexive scan reads the count 4 bytes
 				// before each pointer it finds.
@@ -502,9 +502,8 @@ namespace Halo2Map
 				try
 				{
 					brt.BaseStream.Position = MetaOffset;
-					// The last step reads 8 bytes starting 4 before the end of the meta, so it can
-					// read just past the tag.
-					for(int i = 0; i <= MetaLength-4; i+=4)
+					// Each step reads 8 bytes, so the last one starts 8 before the end of the meta.
+					for(int i = 0; i <= MetaLength-8; i+=4)
 					{//Code00~Code03 is IndexTagClass | Code04~Code07 is IndexTagID
 						brt.BaseStream.Position = MetaOffset+i;
 						try
@@ -574,8 +573,8 @@ namespace Halo2Map
 					}
 				}
 
-				// After each scan the counters point one past the last item. The display loops use
-				// < together with this decrement, so the final found item is not listed.
+				// After each scan the counters point one past the last item; the decrement leaves
+				// them at the number of items found, and the display loops run up to them.
 				this.idCount--;
 				this.refCount--;
 				brt.Close();
@@ -585,14 +584,14 @@ namespace Halo2Map
 				if(Type == 1)
 				{
 					this.referenceOffsetsByRefCount = new ArrayList[1000000];
-					for(int I1 = 1; I1 < this.idCount; I1++)
+					for(int I1 = 1; I1 <= this.idCount; I1++)
 					{
 						listView1.Items.Add((id[I1].TagClass) + " - " + id[I1].TagPath);
 					}
 				}
 				if(Type == 2)
 				{
-					for(int I1 = 1; I1 < this.refCount; I1++)
+					for(int I1 = 1; I1 <= this.refCount; I1++)
 					{
 						listView1.Items.Add("Offset: 0x" + (rf[I1].Location).ToString("X") + " - Chunk Count: " + rf[I1].ChunkCount + "");
 					}
