@@ -315,16 +315,16 @@ namespace Halo2Map
 
 						try
 						{
-							// Each depth keeps one flat list of names. The same folder name under
-							// two different parents is therefore added only under the first parent
-							// it is met under.
+							// Each depth keeps a list of the paths down to that depth, so the same
+							// folder name under two parents is added under each. Nodes are keyed
+							// by name, and a parent is found by name among its parent's children.
 							if(!tagFolders.Contains(sTagPath[0]))
 							{
 								tagFolders.Add(sTagPath[0]);
 								
 								try
 								{
-									treeView1.Nodes.Add(sTagPath[0]);
+									treeView1.Nodes.Add(sTagPath[0], sTagPath[0]);
 								}
 								catch {}
 
@@ -340,13 +340,13 @@ namespace Halo2Map
 
 						try
 						{
-							if(!tagFolders1.Contains(sTagPath[1]))
+							if(!tagFolders1.Contains(string.Join("\\", sTagPath, 0, 2)))
 							{
-								tagFolders1.Add(sTagPath[1]);
+								tagFolders1.Add(string.Join("\\", sTagPath, 0, 2));
 
 								try
 								{
-									treeView1.Nodes[tagFolders.IndexOf(sTagPath[0])].Nodes.Add(sTagPath[1]);
+									treeView1.Nodes[sTagPath[0]].Nodes.Add(sTagPath[1], sTagPath[1]);
 								}
 								catch {}
 
@@ -362,13 +362,13 @@ namespace Halo2Map
 
 						try
 						{
-							if(!tagFolders2.Contains(sTagPath[2]))
+							if(!tagFolders2.Contains(string.Join("\\", sTagPath, 0, 3)))
 							{
-								tagFolders2.Add(sTagPath[2]);
+								tagFolders2.Add(string.Join("\\", sTagPath, 0, 3));
 							
 								try
 								{
-									treeView1.Nodes[tagFolders.IndexOf(sTagPath[0])].Nodes[tagFolders.IndexOf(sTagPath[1])].Nodes.Add(sTagPath[2]);
+									treeView1.Nodes[sTagPath[0]].Nodes[sTagPath[1]].Nodes.Add(sTagPath[2], sTagPath[2]);
 								}
 								catch {}
 
@@ -384,13 +384,13 @@ namespace Halo2Map
 
 						try
 						{
-							if(!tagFolders3.Contains(sTagPath[3]))
+							if(!tagFolders3.Contains(string.Join("\\", sTagPath, 0, 4)))
 							{
-								tagFolders3.Add(sTagPath[3]);
+								tagFolders3.Add(string.Join("\\", sTagPath, 0, 4));
 
 								try
 								{
-									treeView1.Nodes[tagFolders.IndexOf(sTagPath[0])].Nodes[tagFolders.IndexOf(sTagPath[1])].Nodes[tagFolders.IndexOf(sTagPath[2])].Nodes.Add(sTagPath[3]);
+									treeView1.Nodes[sTagPath[0]].Nodes[sTagPath[1]].Nodes[sTagPath[2]].Nodes.Add(sTagPath[3], sTagPath[3]);
 								}
 								catch {}
 
@@ -406,13 +406,13 @@ namespace Halo2Map
 
 						try
 						{
-							if(!tagFolders4.Contains(sTagPath[4]))
+							if(!tagFolders4.Contains(string.Join("\\", sTagPath, 0, 5)))
 							{
-								tagFolders4.Add(sTagPath[4]);
+								tagFolders4.Add(string.Join("\\", sTagPath, 0, 5));
 							
 								try
 								{
-									treeView1.Nodes[tagFolders.IndexOf(sTagPath[0])].Nodes[tagFolders.IndexOf(sTagPath[1])].Nodes[tagFolders.IndexOf(sTagPath[2])].Nodes.Add(sTagPath[3]);
+									treeView1.Nodes[sTagPath[0]].Nodes[sTagPath[1]].Nodes[sTagPath[2]].Nodes[sTagPath[3]].Nodes.Add(sTagPath[4], sTagPath[4]);
 								}
 								catch {}
 
