@@ -36,6 +36,7 @@ namespace Halo2Map
 			this.classView.Checked = true;
 			this.folderView.Text = "Tags by folder";
 			this.tagReferences.Text = "Tag references";
+			this.tagReferences.AutoSize = true;
 			this.tagReferences.Checked = true;
 			this.reflexives.Text = "Reflexives";
 			FlowLayoutPanel treeTypes = new FlowLayoutPanel();
@@ -102,10 +103,11 @@ namespace Halo2Map
 
 		/// <summary>
 		/// Lists the references or reflexives of the tag behind a node that has no child nodes.
+		/// A node still selected from before the tree was loaded again belongs to no tree.
 		/// </summary>
 		public void loadTag(TreeNode node)
 		{
-			if(node == null || node.Nodes.Count > 0)
+			if(node == null || node.TreeView == null || node.Nodes.Count > 0)
 				return;
 			string tagClass, tagPath;
 			if(this.treeType == 1)

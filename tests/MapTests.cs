@@ -145,8 +145,8 @@ namespace Halo2Map.Tests
 			Assert.Equal(2, form.listBox1.Items.Count);
 
 			// Folder view: the path is the node's full path, the class the one chosen.
-			form.reflexives.Checked = false;
 			form.folderView.Checked = true;
+			form.reflexives.Checked = false;
 			form.comboBox1.SelectedItem = "weap";
 			form.treeView1.SelectedNode = form.treeView1.Nodes[0].Nodes[1].Nodes[0].Nodes[1].Nodes[0];
 			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(form.listBox1));
