@@ -7,6 +7,8 @@ namespace Halo2Map.Tests
 {
 	public class MapTests
 	{
+		static readonly string MapFile = TestMap.Write("lockout");
+
 		static string Dump(TreeNodeCollection nodes, string indent)
 		{
 			string text = "";
@@ -15,20 +17,23 @@ namespace Halo2Map.Tests
 			return text;
 		}
 
-		static string[] Items(ListBox listBox)
+		static string Tree(int LoaderType)
 		{
-			return listBox.Items.Cast<object>().Select(item => item.ToString()).ToArray();
+			Halo2.Map map = new Halo2.Map(MapFile);
+			TreeView tree = new TreeView();
+			map.loadTreeView(tree, LoaderType);
+			return Dump(tree.Nodes, "");
 		}
 
-		static string[] Items(ComboBox comboBox)
+		static string[] Items(System.Collections.IEnumerable items)
 		{
-			return comboBox.Items.Cast<object>().Select(item => item.ToString()).ToArray();
+			return items.Cast<object>().Select(item => item.ToString()).ToArray();
 		}
 
 		[Fact]
 		public void OpeningAMapReadsItsNameAndTags()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
+			Halo2.Map map = new Halo2.Map(MapFile);
 
 			Assert.Equal("lockout", map.mh.mapName.TrimEnd('\0'));
 			Assert.Equal(TestMap.Classes.Length + 1, map.ih.itemCount);
@@ -44,52 +49,42 @@ namespace Halo2Map.Tests
 		[Fact]
 		public void TreeByClassListsEachPathUnderItsClass()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
-			TreeView tree = new TreeView();
-
-			map.loadTreeView(tree, 1);
-
 			Assert.Equal(
 				"bitm\n  objects\\weapons\\pistol\\fp\\magnum\n" +
 				"hlmt\n  objects\\weapons\\rifle\\battle_rifle\\battle_rifle\n" +
 				"scnr\n  scenarios\\multi\\lockout\\lockout\n" +
 				"vehi\n  objects\\vehicles\\warthog\\fp\\warthog\n" +
 				"weap\n  objects\\weapons\\pistol\\magnum\\magnum\n  objects\\weapons\\rifle\\battle_rifle\\battle_rifle\n",
-				Dump(tree.Nodes, ""));
+				Tree(1));
 		}
 
 		[Fact]
 		public void FolderTreePutsEverySegmentUnderItsOwnParent()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
-			TreeView tree = new TreeView();
-
-			map.loadTreeView(tree, 2);
-
 			Assert.Equal(
 				"objects\n" +
 				"  vehicles\n    warthog\n      fp\n        warthog\n" +
 				"  weapons\n    pistol\n      fp\n        magnum\n      magnum\n        magnum\n" +
 				"    rifle\n      battle_rifle\n        battle_rifle\n" +
 				"scenarios\n  multi\n    lockout\n      lockout\n",
-				Dump(tree.Nodes, ""));
+				Tree(2));
 		}
 
 		[Fact]
 		public void ClassBoxListsEachClassOnceSorted()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
+			Halo2.Map map = new Halo2.Map(MapFile);
 			ComboBox comboBox = new ComboBox();
 
 			map.loadTagClassBox(comboBox);
 
-			Assert.Equal(new[] {"bitm", "hlmt", "scnr", "vehi", "weap"}, Items(comboBox));
+			Assert.Equal(new[] {"bitm", "hlmt", "scnr", "vehi", "weap"}, Items(comboBox.Items));
 		}
 
 		[Fact]
 		public void FindTagOffsetGivesTheIndexOfClassAndPathOrZero()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
+			Halo2.Map map = new Halo2.Map(MapFile);
 
 			Assert.Equal(2, map.findTagOffset("hlmt", TestMap.Paths[1]));
 			Assert.Equal(0, map.findTagOffset("bitm", TestMap.Paths[1]));
@@ -98,24 +93,24 @@ namespace Halo2Map.Tests
 		[Fact]
 		public void TagReferencesListEveryReferenceInTheMeta()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
+			Halo2.Map map = new Halo2.Map(MapFile);
 			ListBox listBox = new ListBox();
 
 			map.loadReferences(1, listBox, 1, null);
-			Assert.Equal(new[] {"hlmt - " + TestMap.Paths[1], "bitm - Nulled Out", "bitm - " + TestMap.Paths[2]}, Items(listBox));
+			Assert.Equal(new[] {"hlmt - " + TestMap.Paths[1], "bitm - Nulled Out", "bitm - " + TestMap.Paths[2]}, Items(listBox.Items));
 
 			map.loadReferences(4, listBox, 1, null);
-			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(listBox));
+			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(listBox.Items));
 
 			// The last tag's meta ends the file, with a reference in its final 8 bytes.
 			map.loadReferences(6, listBox, 1, null);
-			Assert.Equal(new[] {"weap - " + TestMap.Paths[0]}, Items(listBox));
+			Assert.Equal(new[] {"weap - " + TestMap.Paths[0]}, Items(listBox.Items));
 		}
 
 		[Fact]
 		public void ReflexivesListEveryChunkCountWhereItSits()
 		{
-			Halo2.Map map = new Halo2.Map(TestMap.Write("lockout"));
+			Halo2.Map map = new Halo2.Map(MapFile);
 			ListBox listBox = new ListBox();
 
 			map.loadReferences(1, listBox, 2, null);
@@ -124,17 +119,17 @@ namespace Halo2Map.Tests
 			{
 				"Offset: 0x" + (TestMap.MetaOffsets[1] + 24).ToString("X") + " - Chunk Count: 3",
 				"Offset: 0x" + (TestMap.MetaOffsets[1] + 32).ToString("X") + " - Chunk Count: 5",
-			}, Items(listBox));
+			}, Items(listBox.Items));
 		}
 
 		[Fact]
 		public void MainFormListsTheTagSelectedInEitherTree()
 		{
-			string file = TestMap.Write("lockout");
 			MainForm form = new MainForm();
 			form.Show();
-			form.openMap(file);
-			form.openMap(file);
+			// A second map's classes replace the first one's.
+			form.openMap(MapFile);
+			form.openMap(MapFile);
 			Assert.Equal("lockout", form.Text);
 			Assert.Equal(5, form.comboBox1.Items.Count);
 
@@ -144,12 +139,13 @@ namespace Halo2Map.Tests
 			form.reflexives.Checked = true;
 			Assert.Equal(2, form.listBox1.Items.Count);
 
-			// Folder view: the path is the node's full path, the class the one chosen.
+			// Folder view: the path is the node's full path, the class the one chosen. The node
+			// selected before the tree was loaded again is passed over.
 			form.folderView.Checked = true;
 			form.reflexives.Checked = false;
 			form.comboBox1.SelectedItem = "weap";
 			form.treeView1.SelectedNode = form.treeView1.Nodes[0].Nodes[1].Nodes[0].Nodes[1].Nodes[0];
-			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(form.listBox1));
+			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(form.listBox1.Items));
 		}
 	}
 }
