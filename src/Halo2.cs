@@ -29,8 +29,7 @@ namespace Halo2Map
 			public int refCount = 1;
 
 			/// <summary>
-			/// Any failure while loading is swallowed. The Map can then come back with null or
-			/// partly filled arrays and the stream still open.
+			/// A failure while loading closes the file and is passed on to the caller.
 			/// </summary>
 			public Map(string filename)
 			{
@@ -45,7 +44,12 @@ namespace Halo2Map
 					this.loadIndexItems();
 					this.closeMap();
 				}
-				catch {}
+				catch
+				{
+					if(this.fs != null)
+						this.closeMap();
+					throw;
+				}
 			}
 
 			public void openMap()
@@ -190,16 +194,15 @@ namespace Halo2Map
 				// beyond indexMagic in the map's address space. The bounds test is done in long so
 				// a large itemCount cannot overflow before it is compared with the file length.
 				long IndexItemOffset = this.mh.indexOffset + 32 + (this.ih.itemMagic - this.ih.indexMagic);
-				if(this.ih.itemCount < 0 || IndexItemOffset < 0 || IndexItemOffset + (long)(this.ih.itemCount - 1) * 16 > this.br.BaseStream.Length)
+				if(this.ih.itemCount < 0 || IndexItemOffset < 0 || IndexItemOffset + (long)this.ih.itemCount * 16 > this.br.BaseStream.Length)
 					throw new InvalidDataException("The tag index lies outside the map file.");
 				// One extra slot because every loop in this class starts at index 1; slot 0 is
 				// never filled and keeps its default values.
 				this.ii = new IndexHeader.IndexItem[this.ih.itemCount + 1];
 
 				this.br.BaseStream.Position = IndexItemOffset;
-				// Reads itemCount - 1 entries of 16 bytes each: class, ID, offset, size. With
-				// itemCount 0 or 1 nothing is read.
-				for(int I1=1; I1 < this.ih.itemCount; I1++)
+				// Reads itemCount entries of 16 bytes each: class, ID, offset, size.
+				for(int I1=1; I1 <= this.ih.itemCount; I1++)
 				{
 					// Class codes are stored back to front in the file, so they are flipped to
 					// read normally, and every class comparison here depends on that.
@@ -215,7 +218,7 @@ namespace Halo2Map
 				this.primaryMagic							= ii[1].metaOffset - (mh.indexOffset + mh.indexSize);
 				this.secondaryMagic 						= ih.indexMagic - mh.indexOffset - 32;
 				
-				for(int I1=1; I1 < this.ih.itemCount; I1++)
+				for(int I1=1; I1 <= this.ih.itemCount; I1++)
 				{
 					// Turns each stored meta pointer into a file offset. loadReferences subtracts
 					// the same primaryMagic again when it hunts for reflexives.
@@ -227,7 +230,7 @@ namespace Halo2Map
 				// tag.
 				this.br.BaseStream.Position = mh.fileTableOffset;
 				char c;
-				for(int I1 = 1; I1 < this.ih.itemCount; I1++)
+				for(int I1 = 1; I1 <= this.ih.itemCount; I1++)
 				{
 					// The += is needed because tagPath starts out null. An empty string in the
 					// file leaves that entry's path null.
@@ -250,7 +253,7 @@ namespace Halo2Map
 			public int findTagOffset(string tagClass, string tagPath)
 			{
 				int returnNumber = 0;
-				for(int I1 = 1; I1 < this.ih.itemCount; I1++)
+				for(int I1 = 1; I1 <= this.ih.itemCount; I1++)
 				{
 					if(this.ii[I1].tagClass == tagClass && this.ii[I1].tagPath == tagPath)
 					{
@@ -278,7 +281,7 @@ namespace Halo2Map
 					treeView1.Sorted = false;
 					treeView1.Nodes.Clear();
 					ArrayList tagClasses = new ArrayList();
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
 						if(!tagClasses.Contains(this.ii[I1].tagClass))
 						{
@@ -307,14 +310,13 @@ namespace Halo2Map
 					char[] splitter = {'\\'};
 					string[] sTagPath = new string[10];
 
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
-						// Each depth pass below uses a try block so that paths with fewer segments
-						// are skipped when the segment index goes out of range.
-						sTagPath = (this.ii[I1].tagPath).Split(splitter);
-
+						// Each depth pass below splits the path in a try block so that a tag with no
+						// path, or with fewer segments, is skipped at that depth.
 						try
 						{
+							sTagPath = (this.ii[I1].tagPath).Split(splitter);
 							// Each depth keeps a list of the paths down to that depth, so the same
 							// folder name under two parents is added under each. Nodes are keyed
 							// by name, and a parent is found by name among its parent's children.
@@ -334,12 +336,11 @@ namespace Halo2Map
 						catch {}
 					}
 
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
-						sTagPath = (this.ii[I1].tagPath).Split(splitter);
-
 						try
 						{
+							sTagPath = (this.ii[I1].tagPath).Split(splitter);
 							if(!tagFolders1.Contains(string.Join("\\", sTagPath, 0, 2)))
 							{
 								tagFolders1.Add(string.Join("\\", sTagPath, 0, 2));
@@ -356,12 +357,11 @@ namespace Halo2Map
 						catch {}
 					}
 					
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
-						sTagPath = (this.ii[I1].tagPath).Split(splitter);
-
 						try
 						{
+							sTagPath = (this.ii[I1].tagPath).Split(splitter);
 							if(!tagFolders2.Contains(string.Join("\\", sTagPath, 0, 3)))
 							{
 								tagFolders2.Add(string.Join("\\", sTagPath, 0, 3));
@@ -378,12 +378,11 @@ namespace Halo2Map
 						catch {}
 					}
 					
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
-						sTagPath = (this.ii[I1].tagPath).Split(splitter);
-
 						try
 						{
+							sTagPath = (this.ii[I1].tagPath).Split(splitter);
 							if(!tagFolders3.Contains(string.Join("\\", sTagPath, 0, 4)))
 							{
 								tagFolders3.Add(string.Join("\\", sTagPath, 0, 4));
@@ -400,12 +399,11 @@ namespace Halo2Map
 						catch {}
 					}
 					
-					for(int I1=1; I1 < this.ih.itemCount; I1++)
+					for(int I1=1; I1 <= this.ih.itemCount; I1++)
 					{
-						sTagPath = (this.ii[I1].tagPath).Split(splitter);
-
 						try
 						{
+							sTagPath = (this.ii[I1].tagPath).Split(splitter);
 							if(!tagFolders4.Contains(string.Join("\\", sTagPath, 0, 5)))
 							{
 								tagFolders4.Add(string.Join("\\", sTagPath, 0, 5));
@@ -438,7 +436,7 @@ namespace Halo2Map
 			public void loadTagClassBox(System.Windows.Forms.ComboBox cb)
 			{
 				ArrayList tagClasses = new ArrayList();
-				for(int I1=1; I1 < this.ih.itemCount; I1++)
+				for(int I1=1; I1 <= this.ih.itemCount; I1++)
 				{
 					if(!tagClasses.Contains(this.ii[I1].tagClass))
 					{
@@ -513,7 +511,7 @@ namespace Halo2Map
 							int cTagID = brt.ReadInt32();
 
 							//======================================================
-							for(int ii1 = 0; ii1 < this.ih.itemCount; ii1++)
+							for(int ii1 = 0; ii1 <= this.ih.itemCount; ii1++)
 							{
 								if((cTagID == this.ii[ii1].tagID) && (cTagClas == this.ii[ii1].tagClass))
 								{

@@ -75,7 +75,15 @@ namespace Halo2Map
 
 		public void openMap(string path)
 		{
-			this.map = new Halo2.Map(path);
+			try
+			{
+				this.map = new Halo2.Map(path);
+			}
+			catch(Exception e)
+			{
+				MessageBox.Show(e.Message);
+				return;
+			}
 			this.map.loadTreeView(this.treeView1, this.treeType);
 			this.comboBox1.Items.Clear();
 			this.map.loadTagClassBox(this.comboBox1);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -36,7 +37,7 @@ namespace Halo2Map.Tests
 			Halo2.Map map = new Halo2.Map(MapFile);
 
 			Assert.Equal("lockout", map.mh.mapName.TrimEnd('\0'));
-			Assert.Equal(TestMap.Classes.Length + 1, map.ih.itemCount);
+			Assert.Equal(TestMap.Classes.Length, map.ih.itemCount);
 			for(int I1 = 1; I1 <= TestMap.Classes.Length; I1++)
 			{
 				Assert.Equal(TestMap.Classes[I1 - 1], map.ii[I1].tagClass);
@@ -44,6 +45,11 @@ namespace Halo2Map.Tests
 				Assert.Equal(TestMap.Paths[I1 - 1], map.ii[I1].tagPath);
 				Assert.Equal(TestMap.MetaOffsets[I1], map.ii[I1].metaOffset);
 			}
+
+			// A map cut off after its header has no tag index to read.
+			string truncated = TestMap.Write("truncated");
+			File.WriteAllBytes(truncated, File.ReadAllBytes(MapFile).Take(2048).ToArray());
+			Assert.Throws<EndOfStreamException>(() => new Halo2.Map(truncated));
 		}
 
 		[Fact]
@@ -97,7 +103,7 @@ namespace Halo2Map.Tests
 			ListBox listBox = new ListBox();
 
 			map.loadReferences(1, listBox, 1, null);
-			Assert.Equal(new[] {"hlmt - " + TestMap.Paths[1], "bitm - Nulled Out", "bitm - " + TestMap.Paths[2]}, Items(listBox.Items));
+			Assert.Equal(new[] {"hlmt - " + TestMap.Paths[1], "bitm - Nulled Out", "bitm - " + TestMap.Paths[2], "scnr - " + TestMap.Paths[5]}, Items(listBox.Items));
 
 			map.loadReferences(4, listBox, 1, null);
 			Assert.Equal(new[] {"bitm - " + TestMap.Paths[2]}, Items(listBox.Items));
@@ -135,7 +141,7 @@ namespace Halo2Map.Tests
 
 			// Class view: the class is the parent node, the path the node's text.
 			form.treeView1.SelectedNode = form.treeView1.Nodes[4].Nodes[1];
-			Assert.Equal(3, form.listBox1.Items.Count);
+			Assert.Equal(4, form.listBox1.Items.Count);
 			form.reflexives.Checked = true;
 			Assert.Equal(2, form.listBox1.Items.Count);
 

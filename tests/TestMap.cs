@@ -37,13 +37,14 @@ namespace Halo2Map.Tests
 		}
 
 		/// <summary>
-		/// Tag 1 holds three references and two reflexives (counts 3 and 5 at ints 6 and 8),
-		/// tag 4 one reference, and tag 6, the last, one reference in its final 8 bytes.
+		/// Tag 1 holds four references, the last to the last tag, and two reflexives (counts 3
+		/// and 5 at ints 6 and 8), tag 4 one reference, and tag 6, the last, one reference in its
+		/// final 8 bytes.
 		/// </summary>
 		static int[] Meta(int tagIndex, int pointer)
 		{
 			if(tagIndex == 1)
-				return new int[] {Class("hlmt"), ID(2), Class("bitm"), -1, Class("bitm"), ID(3), 3, pointer + 36, 5, pointer + 44, 0, 0};
+				return new int[] {Class("hlmt"), ID(2), Class("bitm"), -1, Class("bitm"), ID(3), 3, pointer + 36, 5, pointer + 44, Class("scnr"), ID(6)};
 			if(tagIndex == 4)
 				return new int[] {Class("bitm"), ID(3)};
 			if(tagIndex == 6)
@@ -70,7 +71,7 @@ namespace Halo2Map.Tests
 				bw.BaseStream.Position = 2048;
 				bw.Write(paths);
 				// indexMagic, tagCount, itemMagic, scnrID, firstID, unknown0, itemCount, tagStart
-				foreach(int value in new int[] {0, Classes.Length, 0, 0, 0, 0, Classes.Length + 1, Class("tags")})
+				foreach(int value in new int[] {0, Classes.Length, 0, 0, 0, 0, Classes.Length, Class("tags")})
 					bw.Write(value);
 				int[][] metas = new int[Classes.Length + 1][];
 				int offset = indexOffset + indexSize;
