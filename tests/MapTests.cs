@@ -47,7 +47,7 @@ namespace Halo2Map.Tests
 			}
 
 			// A map cut off after its header has no tag index to read.
-			string truncated = TestMap.Write("truncated");
+			string truncated = Path.GetTempFileName();
 			File.WriteAllBytes(truncated, File.ReadAllBytes(MapFile).Take(2048).ToArray());
 			Assert.Throws<EndOfStreamException>(() => new Halo2.Map(truncated));
 		}
