@@ -472,7 +472,7 @@ namespace Halo2Map
 			/// Type 1 lists tag references and Type 2 lists reflexive offsets. Both scans step
 			/// through the tag's meta every 4 bytes, whatever the field alignment.
 			/// </summary>
-			public void loadReferences(int tagIndex, System.Windows.Forms.ListBox listView1, int Type, System.IO.ErrorEventArgs e)
+			public void loadReferences(int tagIndex, System.Windows.Forms.ListBox listBox1, int Type, System.IO.ErrorEventArgs e)
 			{
 				long MetaOffset = ii[tagIndex].metaOffset;
 				long MetaLength = ii[tagIndex].metaSize;
@@ -577,21 +577,21 @@ namespace Halo2Map
 				this.refCount--;
 				brt.Close();
 
-				listView1.Items.Clear();
+				listBox1.Items.Clear();
 
 				if(Type == 1)
 				{
 					this.referenceOffsetsByRefCount = new ArrayList[1000000];
 					for(int I1 = 1; I1 <= this.idCount; I1++)
 					{
-						listView1.Items.Add((id[I1].TagClass) + " - " + id[I1].TagPath);
+						listBox1.Items.Add((id[I1].TagClass) + " - " + id[I1].TagPath);
 					}
 				}
 				if(Type == 2)
 				{
 					for(int I1 = 1; I1 <= this.refCount; I1++)
 					{
-						listView1.Items.Add("Offset: 0x" + (rf[I1].Location).ToString("X") + " - Chunk Count: " + rf[I1].ChunkCount + "");
+						listBox1.Items.Add("Offset: 0x" + (rf[I1].Location).ToString("X") + " - Chunk Count: " + rf[I1].ChunkCount + "");
 					}
 				}
 			}
